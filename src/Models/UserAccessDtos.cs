@@ -40,3 +40,17 @@ public sealed record ReaderOpenDto(
     [property: JsonPropertyName("pdf_url")] string PdfUrl,
     [property: JsonPropertyName("progress")] ReadingProgressDto? Progress
 );
+
+public sealed record UserDto(
+    [property: JsonPropertyName("id")] int Id,
+    [property: JsonPropertyName("name")] string Name,
+    [property: JsonPropertyName("email")] string Email
+);
+
+/// <summary>
+/// Answer to login and register: the bearer token and the signed-in user.
+/// </summary>
+public sealed record AuthResponse(
+    [property: JsonPropertyName("access_token")] string AccessToken,
+    [property: JsonPropertyName("data")] UserDto Data
+);
