@@ -674,8 +674,9 @@ public partial class MainWindow : Window
     /// <summary>
     /// Fills the detail pane first from the list record, then replaces it with the full record from
     /// ComicAsync. Each flag comes from the record's Viewer when present, and only when Viewer is
-    /// null is the matching status request sent. If any request fails, the buttons and heart fall
-    /// back to the not-set labels while the cached flags keep their list values.
+    /// null is the matching status request sent. A reply that arrives after the selection has moved
+    /// to another comic is dropped. If any request fails, the buttons, heart and cached flags fall
+    /// back to not set.
     /// </summary>
     private async Task SelectComicAsync(ComicDto comic)
     {
@@ -700,13 +701,21 @@ public partial class MainWindow : Window
         try
         {
             var detailed = await _apiClient.ComicAsync(comic.Slug);
+            var isFavorite = detailed.Data.Viewer?.IsFavorite
+                ?? await _apiClient.FavoriteStatusAsync(comic.Slug);
+            var isWantToRead = detailed.Data.Viewer?.IsWantToRead
+                ?? await _apiClient.WantToReadStatusAsync(comic.Slug);
+            if (_selectedComic?.Id != comic.Id)
+            {
+                // The selection moved on while the requests ran; this reply is stale.
+                return;
+            }
+
             _selectedComic = detailed.Data;
             DetailDescriptionText.Text = detailed.Data.Description ?? "";
             DetailMetaText.Text = BuildDetailMeta(detailed.Data);
-            _selectedIsFavorite = detailed.Data.Viewer?.IsFavorite
-                ?? await _apiClient.FavoriteStatusAsync(comic.Slug);
-            _selectedIsWantToRead = detailed.Data.Viewer?.IsWantToRead
-                ?? await _apiClient.WantToReadStatusAsync(comic.Slug);
+            _selectedIsFavorite = isFavorite;
+            _selectedIsWantToRead = isWantToRead;
             FavoriteButton.Content = _selectedIsFavorite ? "Ukloni iz favorita" : "Dodaj u favorite";
             WantToReadDetailButton.Content = _selectedIsWantToRead ? "Ukloni iz liste za kasnije" : "Citat cu kasnije";
             DetailFavoriteHeart.Visibility = _selectedIsFavorite ? Visibility.Visible : Visibility.Collapsed;
@@ -716,6 +725,13 @@ public partial class MainWindow : Window
         }
         catch
         {
+            if (_selectedComic?.Id != comic.Id)
+            {
+                return;
+            }
+
+            _selectedIsFavorite = false;
+            _selectedIsWantToRead = false;
             FavoriteButton.Content = "Dodaj u favorite";
             WantToReadDetailButton.Content = "Citat cu kasnije";
             DetailFavoriteHeart.Visibility = Visibility.Collapsed;
